@@ -37,7 +37,7 @@ namespace MaxQuantCmd
             {
                 yield return new Example("Complete run of an existing mqpar.xml file", new Options { MqParFile = "mqpar.xml" });
                 yield return new Example("Print job ids/names table", new Options { MqParFile = "mqpar.xml", IsDryRun = true });
-                yield return new Example("Rerunning second and third parts of the analysis", UnParserSettings.WithUseEqualTokenOnly(), new Options { MqParFile = "mqpar.xml", PartialProcessing = 1, PartialProcessingEnd = 3});
+                yield return new Example("Rerunning second and third parts of the analysis", UnParserSettings.WithUseEqualTokenOnly(), new Options { MqParFile = "mqpar.xml", PartialProcessing = 2, PartialProcessingEnd = 3});
                 yield return new Example("Changing folder location for fasta files and raw files for a given mqpar file", UnParserSettings.WithUseEqualTokenOnly(), new Options { MqParFile = "mqpar.xml", ChangeFolder = new [] {"<new mqpar.xml>", "<new folder with fasta files>", "<new folder with raw files>" }});
             }
         }
