@@ -37,12 +37,12 @@ namespace MaxQuantCmd.Tests
             return Path.Combine(dir, name);
         }
 
-        private string Mqpar(params string[] rawFiles)
+        private string Mqpar(Action<MaxQuantParams> edit)
         {
             var path = PathOf("mqpar.xml");
             Assert.Equal(0, CommandLine.Run(new[] { "--create", path }));
             var mqpar = MaxQuantParams.Read(path);
-            mqpar.FilePaths = rawFiles;
+            edit(mqpar);
             mqpar.Write(path);
             return path;
         }
@@ -79,7 +79,7 @@ namespace MaxQuantCmd.Tests
         [Fact]
         public void DryRunListsTheJobsFromTo()
         {
-            var mqpar = Mqpar(PathOf("a.raw"), PathOf("b.raw"));
+            var mqpar = Mqpar(p => p.FilePaths = new[] { PathOf("a.raw"), PathOf("b.raw") });
             Assert.Equal(new[] { "id\tnumber of threads\tjob name", "1\t1\tProcessing a.raw", "2\t1\tProcessing b.raw", "3\t1\tCombining 2 files" }, DryRunRows(mqpar));
             Assert.Equal(new[] { "id\tnumber of threads\tjob name", "1\t1\tProcessing b.raw" }, DryRunRows(mqpar, "-p", "2", "-e", "2"));
         }
@@ -87,7 +87,7 @@ namespace MaxQuantCmd.Tests
         [Fact]
         public void RunRemakesTheProcessFolderAndRunsTheJobsFromTo()
         {
-            var mqpar = Mqpar(PathOf("a.raw"), PathOf("b.raw"));
+            var mqpar = Mqpar(p => p.FilePaths = new[] { PathOf("a.raw"), PathOf("b.raw") });
             var proc = Path.Combine(dir, "combined", "proc");
             Assert.Equal(0, CommandLine.Run(new[] { mqpar }));
             Assert.Equal(3, Directory.GetFiles(proc).Length);
@@ -98,11 +98,12 @@ namespace MaxQuantCmd.Tests
         [Fact]
         public void ChangeFolderMovesEveryFastaAndRawPath()
         {
-            var path = Mqpar(@"C:\data\a.raw", "/data/b.raw");
-            var mqpar = MaxQuantParams.Read(path);
-            mqpar.fastaFilesProteogenomics = new[] { new FastaFileInfo(@"D:\db\p.fasta") };
-            mqpar.fastaFilesFirstSearch = new[] { new FastaFileInfo("/db/f.fasta") };
-            mqpar.Write(path);
+            var path = Mqpar(p =>
+            {
+                p.FilePaths = new[] { @"C:\data\a.raw", "/data/b.raw" };
+                p.fastaFilesProteogenomics = new[] { new FastaFileInfo(@"D:\db\p.fasta") };
+                p.fastaFilesFirstSearch = new[] { new FastaFileInfo("/db/f.fasta") };
+            });
             var fasta = Directory.CreateDirectory(PathOf("fasta")).FullName;
             var raw = Directory.CreateDirectory(PathOf("raw")).FullName;
             var changed = PathOf("changed.xml");
@@ -112,7 +113,7 @@ namespace MaxQuantCmd.Tests
             Assert.Equal(1, CommandLine.Run(new[] { path, "-f", path, fasta, raw }));
             Assert.Equal(0, CommandLine.Run(new[] { path, "-f", changed, fasta, raw }));
 
-            mqpar = MaxQuantParams.Read(changed);
+            var mqpar = MaxQuantParams.Read(changed);
             Assert.Equal(Path.Combine(fasta, "example.fasta"), mqpar.fastaFiles[0].fastaFilePath);
             Assert.Equal(Path.Combine(fasta, "p.fasta"), mqpar.fastaFilesProteogenomics[0].fastaFilePath);
             Assert.Equal(Path.Combine(fasta, "f.fasta"), mqpar.fastaFilesFirstSearch[0].fastaFilePath);
@@ -126,10 +127,7 @@ namespace MaxQuantCmd.Tests
             File.WriteAllText(PathOf("bad.xml"), "<MaxQuantParams><groups>");
             Assert.Equal(1, CommandLine.Run(new[] { PathOf("bad.xml") }));
             Assert.Contains("Could not read MaxQuant parameter file", Err.ToString());
-            var path = Mqpar("a.raw");
-            var mqpar = MaxQuantParams.Read(path);
-            mqpar.useDotNetCore = true;
-            mqpar.Write(path);
+            var path = Mqpar(p => p.useDotNetCore = true);
             Assert.Equal(MaxQuantUtils.DotNetCore21Installed() ? 0 : 1, CommandLine.Run(new[] { path, "--dryrun" }));
         }
     }
