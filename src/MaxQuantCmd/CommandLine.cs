@@ -94,7 +94,7 @@ namespace MaxQuantCmd
                 maxQuantParams.FilePaths = new[] { "file.example.RAW" };
                 maxQuantParams.ParamGroupIndices = new int[1];
                 maxQuantParams.Experiments = new[] { "experiment.example" };
-                maxQuantParams.Fractions = new short[] { 32767 };
+                maxQuantParams.Fractions = new[] { short.MaxValue };
                 maxQuantParams.Ptms = new bool[1];
                 maxQuantParams.ReferenceChannel = new[] { "" };
                 maxQuantParams.NumThreads = 1;
@@ -191,7 +191,7 @@ namespace MaxQuantCmd
             {
                 partialProcessingTo = jobs.Count - 1;
             }
-            jobs = jobs.GetRange(partialProcessingFrom, partialProcessingTo - partialProcessingFrom + 1).ToList();
+            jobs = jobs.GetRange(partialProcessingFrom, partialProcessingTo - partialProcessingFrom + 1);
 
             if (isDryRun)
             {
